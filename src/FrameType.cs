@@ -1,0 +1,18 @@
+namespace LannoTix
+{
+    enum FrameType
+    {
+        /// <summary>
+        /// Zero marks an unset or unknown frame type.
+        /// </summary>
+        INVALID = 0,
+
+        ROTATIONS = 1,
+        TRANSLATIONS = 2,
+        MORPHS = 3,
+
+        IKRIG = 6,
+
+        DISCONNECT = 255
+    }
+}
