@@ -10,6 +10,8 @@ namespace LannoTix
         ROTATIONS = 1,
         TRANSLATIONS = 2,
         MORPHS = 3,
+        OBJECTS = 4,
+        COLLIDERS = 5,
 
         IKRIG = 6,
 
