@@ -253,6 +253,7 @@ namespace LannoTix
             // the effector at 80% of the avatar's limb length.
             var real_ratio = chain.direction.magnitude / chain.len;
             var end_effector = ((offset ? parent_root_pos : root_pos)/*parent_root true for torso */ + chainLocal.direction.normalized * (leg_length * real_ratio));
+            end_effector = AdjustRatio(end_effector, chain, mirrorChain, root, middle, end);
             var normalizedPole = chainLocal.pole.normalized;
             // The bulge grows with the slack between limb length and reach: a 1.0 leg reaching 0.6
             // gives sqrt(1 - 0.36) = 0.8. Abs keeps the root real when the reach goes past the
