@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using LannoTix;
 using StreamServer;
 using UnityEngine;
@@ -28,4 +32,46 @@ static class TestScene
 
     internal static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, was {actual}");
+
+    /// <summary>Installs the main thread's context, as Unity's player loop does.</summary>
+    internal static UnitySynchronizationContext InstallContext()
+    {
+        var context = new UnitySynchronizationContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        return context;
+    }
+
+    internal static int FreePort()
+    {
+        using var probe = new UdpClient(0);
+        return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+    }
+
+    /// <summary>A UDP socket on loopback that plays the stream server.</summary>
+    internal static UdpClient NewServer() => new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+
+    internal static int Port(this UdpClient client) => ((IPEndPoint)client.Client.LocalEndPoint).Port;
+
+    internal static void Announce(this UdpClient server, int port, string pluginName, params string[] subjects)
+    {
+        var json = $"{{\"pluginName\":\"{pluginName}\",\"serverName\":\"Test\",\"streamPort\":{server.Port()},\"subjects\":[\"{string.Join("\",\"", subjects)}\"]}}";
+        server.Send(Encoding.ASCII.GetBytes(json), json.Length, new IPEndPoint(IPAddress.Loopback, port));
+    }
+
+    internal static UdpReceiveResult Receive(this UdpClient server)
+    {
+        var received = server.ReceiveAsync();
+        Assert.True(received.Wait(3000), "nothing was received");
+        return received.Result;
+    }
+
+    internal static void WaitUntil(Func<bool> condition)
+    {
+        for (var end = DateTime.Now.AddSeconds(3); !condition(); Thread.Sleep(10))
+            Assert.True(DateTime.Now < end, "timed out");
+    }
+
+    internal static void AssertPortBound(int port) => Assert.Throws<SocketException>(() => new UdpClient(port).Dispose());
+
+    internal static void AssertPortFree(int port) => new UdpClient(port).Dispose();
 }
