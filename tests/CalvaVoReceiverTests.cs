@@ -46,11 +46,7 @@ public class CalvaVoReceiverTests
         server.Send(new byte[] { 255 }, 1, request.RemoteEndPoint);
         TestScene.WaitUntil(() => closed);
         // The pose is reset on the main thread, once it runs what was posted to it.
-        TestScene.WaitUntil(() =>
-        {
-            context.ExecuteTasks();
-            return retargeter.rig == null;
-        });
+        context.PumpUntil(() => retargeter.rig == null);
         TestScene.AssertNear(restHips, avatar.Bone(HumanBodyBones.Hips).position);
     }
 
@@ -72,10 +68,6 @@ public class CalvaVoReceiverTests
             receiver.StartServer(other);
             Assert.False(server.Client.Poll(300_000, SelectMode.SelectRead), other);
         }
-        TestScene.WaitUntil(() =>
-        {
-            context.ExecuteTasks();
-            return retargeter.rig == null;
-        });
+        context.PumpUntil(() => retargeter.rig == null);
     }
 }

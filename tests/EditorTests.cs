@@ -102,11 +102,7 @@ public class EditorTests
 
         // "Select" disconnects: the stream's end resets the pose on the main thread.
         Edit(editor, "Actor", "Select");
-        TestScene.WaitUntil(() =>
-        {
-            context.ExecuteTasks();
-            return retargeter.rig == null;
-        });
+        context.PumpUntil(() => retargeter.rig == null);
         plugin.OnDisable();
     }
 }

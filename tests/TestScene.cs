@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using LannoTix;
 using StreamServer;
@@ -44,7 +45,7 @@ static class TestScene
     internal static int FreePort()
     {
         using var probe = new UdpClient(0);
-        return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        return probe.Port();
     }
 
     /// <summary>A UDP socket on loopback that plays the stream server.</summary>
@@ -54,7 +55,7 @@ static class TestScene
 
     internal static void Announce(this UdpClient server, int port, string pluginName, params string[] subjects)
     {
-        var json = $"{{\"pluginName\":\"{pluginName}\",\"serverName\":\"Test\",\"streamPort\":{server.Port()},\"subjects\":[\"{string.Join("\",\"", subjects)}\"]}}";
+        var json = JsonSerializer.Serialize(new { pluginName, serverName = "Test", streamPort = server.Port(), subjects });
         server.Send(Encoding.ASCII.GetBytes(json), json.Length, new IPEndPoint(IPAddress.Loopback, port));
     }
 
@@ -70,6 +71,14 @@ static class TestScene
         for (var end = DateTime.Now.AddSeconds(3); !condition(); Thread.Sleep(10))
             Assert.True(DateTime.Now < end, "timed out");
     }
+
+    /// <summary>Runs the main thread's frames, which run what other threads posted, until the condition holds.</summary>
+    internal static void PumpUntil(this UnitySynchronizationContext context, Func<bool> condition) =>
+        WaitUntil(() =>
+        {
+            context.ExecuteTasks();
+            return condition();
+        });
 
     internal static void AssertPortBound(int port) => Assert.Throws<SocketException>(() => new UdpClient(port).Dispose());
 

@@ -44,20 +44,13 @@ _ = Task.Run(async () =>
 {
     while (true)
     {
-        try
-        {
-            var request = await udp.ReceiveAsync();
-            var text = Encoding.ASCII.GetString(request.Buffer);
-            if (!text.StartsWith("unity:") || !pose.subjects.Contains(text.Substring(6)))
-                continue;
-            if (!clients.ContainsKey(request.RemoteEndPoint))
-                Console.WriteLine($"Streaming {text.Substring(6)} to {request.RemoteEndPoint}");
-            clients[request.RemoteEndPoint] = DateTime.Now;
-        }
-        catch (SocketException)
-        {
-            // A port that nothing listens on answered a send; the stream goes on.
-        }
+        var request = await udp.ReceiveAsync();
+        var text = Encoding.ASCII.GetString(request.Buffer);
+        if (!text.StartsWith("unity:") || !pose.subjects.Contains(text.Substring(6)))
+            continue;
+        if (!clients.ContainsKey(request.RemoteEndPoint))
+            Console.WriteLine($"Streaming {text.Substring(6)} to {request.RemoteEndPoint}");
+        clients[request.RemoteEndPoint] = DateTime.Now;
     }
 });
 _ = Task.Run(async () =>

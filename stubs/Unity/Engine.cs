@@ -22,8 +22,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public class Object
@@ -83,11 +82,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -140,7 +135,7 @@ namespace UnityEngine
             gameObject.name == name ? this : children.Select(child => child.Find(name)).FirstOrDefault(found => found != null);
     }
 
-    public class Animator : Behaviour
+    public class Animator : Component
     {
         /// <summary>Finds, in this GameObject's hierarchy, the transform named after the bone.</summary>
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => transform.Find(humanBoneId.ToString());

@@ -153,7 +153,7 @@ namespace UnityEngine
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
         public static float Min(float a, float b) => MathF.Min(a, b);
-        public static float Max(params float[] values) => values.Length == 0 ? 0 : System.Linq.Enumerable.Max(values);
+        public static float Max(params float[] values) => System.Linq.Enumerable.Max(values);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     }
 
