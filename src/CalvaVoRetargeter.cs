@@ -401,7 +401,7 @@ namespace LannoTix
             // gives 0.9.
             var t = targetHipHeight / rig.height;
 
-            GetBone(HumanBodyBones.Hips).position = target.transform.TransformPoint(rig.root_pos) * t;
+            GetBone(HumanBodyBones.Hips).position = target.transform.TransformPoint(rig.root_pos * t);
             SetBoneRotation(HumanBodyBones.Hips, rig.root_rot);
 
             // Legs are solved after the hips are placed because the solvers read the current bone
@@ -416,9 +416,13 @@ namespace LannoTix
                 new[] { HumanBodyBones.Spine, HumanBodyBones.Chest };
 
             SolveSpineIKChain(rig.spine, rr.ToArray(), Quaternion.Euler(90, 0, 0) * Quaternion.Euler(0, 180, 0), true);
-            SolveSpineIKChain(rig.neck, new[] { HumanBodyBones.Neck, HumanBodyBones.Head }, Quaternion.Euler(90, 0, 0), false);
-            SetBoneRotation(HumanBodyBones.LeftShoulder, rig.l_clav_rot * Quaternion.Euler(0, 0, 0));
-            SetBoneRotation(HumanBodyBones.RightShoulder, rig.r_clav_rot * Quaternion.Euler(0, 0, 0));
+            // Neck and shoulders are optional too; a missing one is left out.
+            if (GetBone(HumanBodyBones.Neck) != null)
+                SolveSpineIKChain(rig.neck, new[] { HumanBodyBones.Neck, HumanBodyBones.Head }, Quaternion.Euler(90, 0, 0), false);
+            if (GetBone(HumanBodyBones.LeftShoulder) != null)
+                SetBoneRotation(HumanBodyBones.LeftShoulder, rig.l_clav_rot * Quaternion.Euler(0, 0, 0));
+            if (GetBone(HumanBodyBones.RightShoulder) != null)
+                SetBoneRotation(HumanBodyBones.RightShoulder, rig.r_clav_rot * Quaternion.Euler(0, 0, 0));
 
 
             //Hand Alignment 

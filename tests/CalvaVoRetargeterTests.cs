@@ -40,6 +40,27 @@ public class CalvaVoRetargeterTests
     }
 
     [Fact]
+    public void AnAvatarAwayFromTheOriginWithoutNeckOrShouldersIsPosedInItsPlace()
+    {
+        var avatar = TestScene.NewAvatar();
+        avatar.transform.position = new Vector3(2, 0, 3);
+        // Neck and shoulders are optional on a humanoid; renamed, the Animator doesn't find them.
+        foreach (var bone in new[] { HumanBodyBones.Neck, HumanBodyBones.LeftShoulder, HumanBodyBones.RightShoulder })
+            avatar.Bone(bone).gameObject.name += "Unmapped";
+        var retargeter = avatar.GetComponent<CalvaVoRetargeter>();
+        retargeter.Start();
+        var rig = retargeter.rig = TestScene.ParseRig(TestScene.PoseFrame());
+        rig.height = 1.25f;
+
+        retargeter.Update();
+
+        // The rig's root, scaled by the hip heights' ratio 1 / 1.25, is taken from the avatar's place.
+        TestScene.AssertNear(avatar.transform.position + rig.root_pos * 0.8f, avatar.Bone(HumanBodyBones.Hips).position);
+        TestScene.AssertNear(avatar.Bone(HumanBodyBones.LeftUpperArm).position + Reach(rig.l_arm, 0.53f), avatar.Bone(HumanBodyBones.LeftHand).position, 0.01f);
+        TestScene.AssertNear(avatar.Bone(HumanBodyBones.RightUpperArm).position + Reach(rig.r_arm, 0.53f), avatar.Bone(HumanBodyBones.RightHand).position, 0.01f);
+    }
+
+    [Fact]
     public void ASmallPoleBlendsTheEffectorWithTheMirroredLimbsReach()
     {
         var avatar = TestScene.NewAvatar();
