@@ -30,6 +30,8 @@ namespace LannoTix
                 string server = servers[serverIndex];
                 if (change.changed)
                 {
+                    // Recorded for undo, which also marks the scene changed, so the pick is saved.
+                    Undo.RecordObject(receiver, "Select Actor");
                     receiver.server = server;
                     // "Select" clears the connection; the empty string makes StartServer return
                     // after disposing the old socket.

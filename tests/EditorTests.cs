@@ -98,6 +98,8 @@ public class EditorTests
 
         Edit(editor, "Actor", actor);
         Assert.Equal(actor, receiver.server);
+        // Recorded for undo, so the scene is saved with the pick.
+        Assert.True(Undo.Recorded.Contains(receiver), "the pick was not recorded");
         Assert.Equal("unity:Actor1", System.Text.Encoding.ASCII.GetString(server.Receive().Buffer));
 
         // "Select" disconnects: the stream's end resets the pose on the main thread.

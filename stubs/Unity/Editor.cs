@@ -107,6 +107,14 @@ namespace UnityEditor
         }
     }
 
+    /// <summary>The undo history: the objects recorded before a change, which the editor then saves with the scene.</summary>
+    public static class Undo
+    {
+        public static readonly List<Object> Recorded = new List<Object>();
+
+        public static void RecordObject(Object objectToUndo, string name) => Recorded.Add(objectToUndo);
+    }
+
     public static class ArrayUtility
     {
         public static int IndexOf<T>(T[] array, T value) => Array.IndexOf(array, value);
