@@ -106,12 +106,12 @@ namespace LannoTix
             var bytes = new BytesConsumer(buf);
             
             // A datagram may hold several frames back to back. An unknown type code yields INVALID
-            // but consumes nothing more, so its payload is then read as further type bytes.
+            // and ends the datagram, as the length of its payload is unknown.
             while (!bytes.Ended)
             {
                 var type = bytes.Consume<byte>();
 
-                yield return type switch
+                (FrameType, object) frame = type switch
                 {
                     3 => (FrameType.MORPHS, ParseMorphFrame(bytes)),
                     6 => (FrameType.IKRIG, ParseIKRig(bytes)),
@@ -119,6 +119,10 @@ namespace LannoTix
                     255 => (FrameType.DISCONNECT, default),
                     _ => (FrameType.INVALID, default)
                 };
+                yield return frame;
+
+                if (frame.Item1 == FrameType.INVALID)
+                    yield break;
             }
         }
 
