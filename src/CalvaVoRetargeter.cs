@@ -99,13 +99,13 @@ namespace LannoTix
             targetHipHeight = target.transform.InverseTransformPoint(GetBone(HumanBodyBones.Hips).position).y;
 
             {
-                var invalids = "";
+                var bonesFound = "";
                 foreach (var id in Enum.GetValues(typeof(HumanBodyBones)).Cast<HumanBodyBones>())
                 {
                     var s = $"{id}: {GetBone(id) != null}";
-                    invalids += s + "\n";
+                    bonesFound += s + "\n";
                 }
-                Debug.Log(invalids);
+                Debug.Log(bonesFound);
             }
         }
 
@@ -246,19 +246,19 @@ namespace LannoTix
             var root_pos = GetBone(root).position;
             var upper_length = Vector3.Distance(GetBone(root).position, GetBone(middle).position);
             var lower_length = Vector3.Distance(GetBone(middle).position, GetBone(end).position);
-            var leg_length = upper_length + lower_length;
+            var limb_length = upper_length + lower_length;
 
 
             // Fraction of full reach in the source rig, e.g. direction length 0.8 with len 1 puts
             // the effector at 80% of the avatar's limb length.
             var real_ratio = chain.direction.magnitude / chain.len;
-            var end_effector = ((offset ? parent_root_pos : root_pos)/*parent_root true for torso */ + chainLocal.direction.normalized * (leg_length * real_ratio));
+            var end_effector = ((offset ? parent_root_pos : root_pos)/*parent_root true for torso */ + chainLocal.direction.normalized * (limb_length * real_ratio));
             end_effector = AdjustRatio(end_effector, chain, mirrorChain, root, middle, end);
             var normalizedPole = chainLocal.pole.normalized;
             // The bulge grows with the slack between limb length and reach: a 1.0 leg reaching 0.6
             // gives sqrt(1 - 0.36) = 0.8. Abs keeps the root real when the reach goes past the
             // length.
-            var parabolaHeight_local = CalvaVoRetargeter.parabolaHeight * Mathf.Sqrt(Mathf.Abs((leg_length * leg_length) - (end_effector - root_pos).sqrMagnitude));
+            var parabolaHeight_local = CalvaVoRetargeter.parabolaHeight * Mathf.Sqrt(Mathf.Abs((limb_length * limb_length) - (end_effector - root_pos).sqrMagnitude));
 
             DrawParabola(root_pos, end_effector, parabolaHeight_local, chainLocal.pole);
 
@@ -322,10 +322,10 @@ namespace LannoTix
         }
 
         /// <summary>
-        /// With v true the spine uses a blend of hip and shoulder side axes as up vectors. normals
-        /// has two entries, so this branch takes at most three bones.
+        /// With blendSideAxes true the spine uses a blend of hip and shoulder side axes as up
+        /// vectors. normals has two entries, so this branch takes at most three bones.
         /// </summary>
-        private void SolveSpineIKChain(Chain chain, HumanBodyBones[] bones, Quaternion rotation_offset, bool v = false)
+        private void SolveSpineIKChain(Chain chain, HumanBodyBones[] bones, Quaternion rotation_offset, bool blendSideAxes = false)
         {
             var pos = GetBone(bones[0]).position;
             var lens = bones.Zip(bones.Skip(1), (from, to) => Vector3.Distance(GetBone(from).position, GetBone(to).position)).ToArray();
@@ -340,7 +340,7 @@ namespace LannoTix
 
             DrawParabola(GetBone(bones[0]).position, GetBone(bones[bones.Length - 1]).position, parabolaHeight_local, chain.pole);
 
-            if (v)
+            if (blendSideAxes)
             {
                 var yDir = GetDirection(HumanBodyBones.LeftUpperLeg, HumanBodyBones.RightUpperLeg);
                 var yDir2 = GetDirection(HumanBodyBones.LeftUpperArm, HumanBodyBones.RightUpperArm);
@@ -411,11 +411,11 @@ namespace LannoTix
 
             // UpperChest is optional on humanoid avatars, so the spine chain is shortened when it
             // is missing.
-            var rr = GetBone(HumanBodyBones.UpperChest) != null ?
+            var spineBones = GetBone(HumanBodyBones.UpperChest) != null ?
                 new[] { HumanBodyBones.Spine, HumanBodyBones.Chest, HumanBodyBones.UpperChest } :
                 new[] { HumanBodyBones.Spine, HumanBodyBones.Chest };
 
-            SolveSpineIKChain(rig.spine, rr.ToArray(), Quaternion.Euler(90, 0, 0) * Quaternion.Euler(0, 180, 0), true);
+            SolveSpineIKChain(rig.spine, spineBones, Quaternion.Euler(90, 0, 0) * Quaternion.Euler(0, 180, 0), true);
             // Neck and shoulders are optional too; a missing one is left out.
             if (GetBone(HumanBodyBones.Neck) != null)
                 SolveSpineIKChain(rig.neck, new[] { HumanBodyBones.Neck, HumanBodyBones.Head }, Quaternion.Euler(90, 0, 0), false);
@@ -445,14 +445,14 @@ namespace LannoTix
             {
                 // Even indices are left hand, odd are right; indices 0 and 1 are the thumbs,
                 // matching finger_chains order.
-                var v = rig.fingers[i]; var a = i % 2 == 0; var b = (i / 2) == 0;
-                var hand_root_rot = a ? rig.l_hand_rot : rig.r_hand_rot;
+                var finger = rig.fingers[i]; var isLeft = i % 2 == 0; var isThumb = (i / 2) == 0;
+                var hand_root_rot = isLeft ? rig.l_hand_rot : rig.r_hand_rot;
                 // Thumbs bend around the hand's right axis, other fingers around forward, flipped
                 // for the right hand.
-                var prime_axis = (b) ? Vector3.right : (a ? Vector3.forward : -Vector3.forward);
-                var pole = Vector3.Cross(v.direction, hand_root_rot * prime_axis).normalized;
-                var rot_offset = Quaternion.Euler(b ? -30 : 0, (b ? 50 : 90) * (a ? 1 : -1), 0); //some how this needs be flipped..
-                SolveFingerIKChain(v.WithPole(pole), finger_chains[i], rot_offset);
+                var prime_axis = isThumb ? Vector3.right : (isLeft ? Vector3.forward : -Vector3.forward);
+                var pole = Vector3.Cross(finger.direction, hand_root_rot * prime_axis).normalized;
+                var rot_offset = Quaternion.Euler(isThumb ? -30 : 0, (isThumb ? 50 : 90) * (isLeft ? 1 : -1), 0); //some how this needs be flipped..
+                SolveFingerIKChain(finger.WithPole(pole), finger_chains[i], rot_offset);
             }
         }
 
