@@ -133,11 +133,9 @@ namespace LannoTix
 
             var fromToEnd = end - start;
 
-            var outDir = outDirection;
-
             // The bulge (1 - (2t-1)^2) is 0 at t = 0 and t = 1 and reaches 1 at t = 0.5, so the
             // curve starts at start, ends at end and peaks halfway along.
-            return start + t * fromToEnd + (-pr * pr + 1) * height * outDir.normalized;
+            return start + t * fromToEnd + (-pr * pr + 1) * height * outDirection.normalized;
         }
 
         private void DrawParabola(Vector3 root, Vector3 end, float height, Vector3 pole)
@@ -208,7 +206,7 @@ namespace LannoTix
 
             var lowerDir = (effector - pCenter).normalized;
 
-            var rotLower = Quaternion.LookRotation(lowerDir, Vector3.Cross(-(lowerDir), Vector3.Cross(effector - root, (pole - root).normalized)));
+            var rotLower = Quaternion.LookRotation(lowerDir, Vector3.Cross(-lowerDir, Vector3.Cross(effector - root, (pole - root).normalized)));
             return (rotUpper, rotLower);
         }
 
@@ -427,11 +425,11 @@ namespace LannoTix
 
             //Hand Alignment 
             //Mirror Mapping 
-            var original_magnitude = ((GetDirection(HumanBodyBones.RightUpperArm, HumanBodyBones.LeftUpperArm)).magnitude);
+            var original_magnitude = GetDirection(HumanBodyBones.RightUpperArm, HumanBodyBones.LeftUpperArm).magnitude;
             var mirror_shoulder_dir = rig.r_shoulder_dir - rig.l_shoulder_dir;
             // Divides the source shoulder span by 1.1 before comparing it with the avatar's
             // shoulder span.
-            var new_magnitude = ((mirror_shoulder_dir) / 1.1f).magnitude; //lazy tpose conversion
+            var new_magnitude = (mirror_shoulder_dir / 1.1f).magnitude; //lazy tpose conversion
 
             // Avatar shoulder width over source width, passed to the arm solver to scale the
             // side-to-side axis.
@@ -469,9 +467,8 @@ namespace LannoTix
             if (target != null)
             {
                 Setup(target);
-                // Index 0 is Hips, so only the hip position is backed up; other bones are restored
-                // by rotation only.
-                backupPosition = targetBones[0].position;
+                // Only the hip position is backed up; other bones are restored by rotation only.
+                backupPosition = targetBones[(int)HumanBodyBones.Hips].position;
                 backupRotations = targetBones.Select(t => t != null ? t.rotation : Quaternion.identity).ToArray();
             }
         }
@@ -501,12 +498,12 @@ namespace LannoTix
             for (int i = 0; i < backupRotations.Length; i++)
             {
                 // Bones missing from the avatar were backed up as identity and are skipped here.
-                if ((targetBones[i] != null))
+                if (targetBones[i] != null)
                     targetBones[i].rotation = backupRotations[i];
             }
 
             //Reset Pos
-            targetBones[0].position = backupPosition;
+            targetBones[(int)HumanBodyBones.Hips].position = backupPosition;
         }
     }
 }
