@@ -7,7 +7,6 @@ public class EditorTests
 {
     readonly GameObject avatar = TestScene.NewAvatar();
     readonly CalvaVoPlugin plugin = new GameObject("CalvaVo").AddComponent<CalvaVoPlugin>();
-    readonly UnitySynchronizationContext context = TestScene.InstallContext();
 
     static void Edit(Editor editor, string label, object value)
     {
@@ -18,6 +17,7 @@ public class EditorTests
     [Fact]
     public void RunInEditorStartsTheScriptsAndDrivesTheRetargetersUntilUnticked()
     {
+        TestScene.InstallContext();
         var port = TestScene.FreePort();
         plugin.ListenPorts = new[] { port };
         using var server = TestScene.NewServer();
@@ -78,6 +78,7 @@ public class EditorTests
     [Fact]
     public void TheActorPopupListsTheServersAndConnectsToThePickedActor()
     {
+        var context = TestScene.InstallContext();
         var port = plugin.ListenPorts[0] = TestScene.FreePort();
         plugin.Start();
         using var server = TestScene.NewServer();

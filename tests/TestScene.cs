@@ -34,7 +34,11 @@ static class TestScene
     internal static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, was {actual}");
 
-    /// <summary>Installs the main thread's context, as Unity's player loop does.</summary>
+    /// <summary>
+    /// Installs the main thread's context, as Unity's player loop does. Call it in the test's body,
+    /// which xunit restores after the test; installed elsewhere it would take xunit's own
+    /// continuations, which nothing runs, and hang the run.
+    /// </summary>
     internal static UnitySynchronizationContext InstallContext()
     {
         var context = new UnitySynchronizationContext();
