@@ -109,14 +109,14 @@ namespace LannoTix
             // and ends the datagram, as the length of its payload is unknown.
             while (!bytes.Ended)
             {
-                var type = bytes.Consume<byte>();
+                var type = (FrameType)bytes.Consume<byte>();
 
                 (FrameType, object) frame = type switch
                 {
-                    3 => (FrameType.MORPHS, ParseMorphFrame(bytes)),
-                    6 => (FrameType.IKRIG, ParseIKRig(bytes)),
+                    FrameType.MORPHS => (FrameType.MORPHS, ParseMorphFrame(bytes)),
+                    FrameType.IKRIG => (FrameType.IKRIG, ParseIKRig(bytes)),
 
-                    255 => (FrameType.DISCONNECT, default),
+                    FrameType.DISCONNECT => (FrameType.DISCONNECT, default),
                     _ => (FrameType.INVALID, default)
                 };
                 yield return frame;
